@@ -15,11 +15,11 @@ namespace v20_calvero {
 
         private static readonly HttpClient client = new HttpClient();
         private static readonly string dllPath = typeof(RESTClient).Assembly.Location;
+        private static readonly KeyValueConfigurationCollection settings = ConfigurationManager.OpenExeConfiguration(dllPath).AppSettings.Settings;
         private static string token;
 
         private static string Setting(ConfigKeys key) {
-            var name = typeof(ConfigKeys).GetField(key.ToString()).GetCustomAttribute<DescriptionAttribute>().Description;
-            return ConfigurationManager.OpenExeConfiguration(dllPath).AppSettings.Settings[name].Value;
+            return settings[typeof(ConfigKeys).GetField(key.ToString()).GetCustomAttribute<DescriptionAttribute>().Description].Value;
         }
 
         public static void WriteLog(string message) {
