@@ -38,7 +38,7 @@ namespace oanda_v20 {
             if (request.Headers["Authorization"] != "Bearer " + token) {
                 return (401, new JsonObject { ["errorMessage"] = "Insufficient authorization to perform request." });
             }
-            var parts = request.Url.AbsolutePath.Split('/'); // "", v3, instruments, instrument, kind
+            var parts = request.Url.AbsolutePath.Split('/'); // .../<instrument>/<kind>
             var time = request.QueryString["time"];
             var snapshot = (books[parts[^1]] as JsonArray)?
                 .Where(book => (string)book["instrument"] == parts[^2] && (time == null || Time(book) <= DateTimeOffset.Parse(time)))

@@ -75,6 +75,8 @@ namespace v20_calvero.Tests {
             File.Delete(log);
             InitCreds(Token, 0, 0, 0, err);
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} InitCreds$", File.ReadAllLines(log)[0]);
+            InitCreds(Token, 1, 98765, 0, err);
+            Assert.DoesNotContain("98765", File.ReadAllText(log));
         }
     }
 }

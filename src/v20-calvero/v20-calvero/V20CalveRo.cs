@@ -28,7 +28,7 @@ namespace v20_calvero {
                     var token = RESTClient.InitializeCredentials(server);
                     RESTClient.WriteLog("InitCreds: Token parsed as: open == 0.0 && magic == 0 && exp == 0 && token set == " + (token != null));
                 } else {
-                    RESTClient.WriteLog("InitCreds: Token parsed as: open = " + open + " && magic = " + magic + " && exp =" + exp);
+                    RESTClient.WriteLog("InitCreds: Token parsed as: open, magic and exp");
                     byte[] barr = new byte[16];
                     BitConverter.GetBytes(open).CopyTo(barr, 0);
                     BitConverter.GetBytes(magic).CopyTo(barr, 8);
