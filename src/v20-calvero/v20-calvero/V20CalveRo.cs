@@ -57,8 +57,8 @@ namespace v20_calvero {
 
         public static int PositionBook([MarshalAs(UnmanagedType.LPWStr)] string instrument, int mt4Time, [MarshalAs(UnmanagedType.LPWStr), In, Out]StringBuilder err) {
             return IntWrapper(() => {
-                var positionBook = RESTClient.positionBookRequest(instrument, mt4Time, err);
-                return (positionBook != null) ? Cache.addPositionBook(positionBook.positionBook) : -1;
+                var positionBookWrapper = RESTClient.positionBookRequest(instrument, mt4Time, err);
+                return (positionBookWrapper != null) ? Cache.addPositionBook(positionBookWrapper.positionBook) : -1;
             }, err, -1);
         }
 
